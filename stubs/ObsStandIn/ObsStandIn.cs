@@ -132,7 +132,7 @@ public sealed class ObsStandIn : IDisposable
             {
                 case "GetStats":
                     using (var process = System.Diagnostics.Process.GetCurrentProcess())
-                        return new { cpuUsage = process.TotalProcessorTime.TotalMilliseconds / Environment.TickCount64, memoryUsage = process.WorkingSet64 / 1048576.0, activeFps = 30.0 };
+                        return new { cpuUsage = 100 * process.TotalProcessorTime / (DateTime.Now - process.StartTime), memoryUsage = process.WorkingSet64 / 1048576.0, activeFps = 30.0 };
                 case "GetVideoSettings":
                     return new { baseWidth = 1920, baseHeight = 1080, outputWidth = 1920, outputHeight = 1080, fpsNumerator = 30, fpsDenominator = 1 };
                 case "GetRecordStatus" or "GetStreamStatus":

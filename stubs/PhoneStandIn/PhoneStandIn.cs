@@ -65,7 +65,9 @@ public sealed class PhoneStandIn : IDisposable
         using var client = new TcpClient();
         await client.ConnectAsync(host, int.Parse(parts[3]));
         var stream = client.GetStream();
-        using var aes = await Handshake(stream, Convert.FromHexString(parts[4]));
+        var challenge = new byte[32];
+        await stream.ReadExactlyAsync(challenge);
+        using var aes = SessionKey(Convert.FromHexString(parts[4]), challenge);
         long sent = 0, received = 0;
         await Send(stream, aes, "HELLO-v1"u8.ToArray(), 2, sent++);
         if (Encoding.UTF8.GetString(await Read(stream, aes, 1, received++)) != "APPROVED") throw new IOException("Pairing not approved");
@@ -134,13 +136,6 @@ public sealed class PhoneStandIn : IDisposable
 
     private static AesGcm SessionKey(byte[] secret, byte[] challenge) =>
         new(SHA256.HashData([.. "SoloCamera-v1"u8, .. secret, .. challenge])[..16], 16);
-
-    private static async Task<AesGcm> Handshake(NetworkStream stream, byte[] secret)
-    {
-        var challenge = new byte[32];
-        await stream.ReadExactlyAsync(challenge);
-        return SessionKey(secret, challenge);
-    }
 
     private static async Task Send(NetworkStream stream, AesGcm aes, byte[] plain, int direction, long sequence)
     {

@@ -2,7 +2,6 @@ using SoloCamera.Windows;
 
 namespace SoloCamera.Tests;
 
-[Collection("Fixed ports")]
 public class UsbForwardTests
 {
     [Fact]
