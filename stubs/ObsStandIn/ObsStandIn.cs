@@ -118,7 +118,7 @@ public sealed class ObsStandIn : IDisposable
     }
 
     /// <summary>
-    /// Applies one request to the state. A missing scene or input, a taken name or an unknown
+    /// Applies one request to the state and answers with a snapshot, serialized after the lock. A missing scene or input, a taken name or an unknown
     /// request throws InvalidOperationException, which answers result false with its message.
     /// </summary>
     private object? Handle(string type, JsonObject data)
@@ -126,6 +126,7 @@ public sealed class ObsStandIn : IDisposable
         string Name(string field) => (string?)data[field] ?? throw new InvalidOperationException($"Missing field {field}.");
         string Scene(string field) => scenes.Contains(Name(field)) ? Name(field) : throw new InvalidOperationException($"No scene named {Name(field)}.");
         string Input(string field) => inputs.ContainsKey(Name(field)) ? Name(field) : throw new InvalidOperationException($"No input named {Name(field)}.");
+        void Source(string field) { if (!scenes.Contains(Name(field))) Input(field); }
         void Free(string name) { if (scenes.Contains(name) || inputs.ContainsKey(name)) throw new InvalidOperationException($"A source named {name} already exists."); }
         lock (gate)
             switch (type)
@@ -144,7 +145,7 @@ public sealed class ObsStandIn : IDisposable
                     virtualCam = !virtualCam;
                     return null;
                 case "GetSceneList":
-                    return new { currentProgramSceneName = program, scenes = scenes.Select((s, i) => new { sceneName = s, sceneIndex = i }) };
+                    return new { currentProgramSceneName = program, scenes = scenes.Select((s, i) => new { sceneName = s, sceneIndex = i }).ToArray() };
                 case "CreateScene":
                     Free(Name("sceneName"));
                     scenes.Add(Name("sceneName"));
@@ -161,7 +162,7 @@ public sealed class ObsStandIn : IDisposable
                     program = Scene("sceneName");
                     return null;
                 case "GetInputList":
-                    return new { inputs = inputs.Select(i => new { inputName = i.Key, inputKind = i.Value.Kind, unversionedInputKind = i.Value.Kind }) };
+                    return new { inputs = inputs.Select(i => new { inputName = i.Key, inputKind = i.Value.Kind, unversionedInputKind = i.Value.Kind }).ToArray() };
                 case "CreateInput":
                     var scene = Scene("sceneName");
                     Free(Name("inputName"));
@@ -172,7 +173,7 @@ public sealed class ObsStandIn : IDisposable
                     return null;
                 case "GetInputSettings":
                     var found = inputs[Input("inputName")];
-                    return new { inputKind = found.Kind, inputSettings = found.Settings };
+                    return new { inputKind = found.Kind, inputSettings = found.Settings.DeepClone() };
                 case "SetInputSettings":
                     var target = inputs[Input("inputName")];
                     var settings = data["inputSettings"] as JsonObject ?? [];
@@ -181,10 +182,10 @@ public sealed class ObsStandIn : IDisposable
                     else inputs[Name("inputName")] = target with { Settings = (JsonObject)settings.DeepClone() };
                     return null;
                 case "GetSourceFilterList":
-                    if (!scenes.Contains(Name("sourceName"))) Input("sourceName");
+                    Source("sourceName");
                     return new { filters = Array.Empty<object>() };
                 case "GetSourceScreenshot":
-                    if (!scenes.Contains(Name("sourceName"))) Input("sourceName");
+                    Source("sourceName");
                     var width = (int?)data["imageWidth"] ?? 1920;
                     var height = (int?)data["imageHeight"] ?? 1080;
                     return new { imageData = "data:image/png;base64," + Convert.ToBase64String(BlankPng(width, height)) };
