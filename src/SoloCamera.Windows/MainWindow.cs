@@ -123,10 +123,13 @@ public sealed class MainWindow : Window
         obsRow.Children.Add(new TextBlock { Text = "  Password ", VerticalAlignment = VerticalAlignment.Center }); obsRow.Children.Add(obsPassword);
         AddAsyncButton(obsRow, "Connect OBS", async () =>
         {
-            // Any earlier bridge is disposed so only one OBS connection is held.
-            obs?.Dispose();
-            obs = new ObsBridge();
-            await obs.Connect(int.Parse(obsPort.Text), obsPassword.Password, 0);
+            // The new bridge replaces an earlier one only once it has connected, so only one OBS
+            // connection is held and a failed connect leaves the working one in place.
+            var port = int.Parse(obsPort.Text);
+            var bridge = new ObsBridge();
+            try { await bridge.Connect(port, obsPassword.Password, 0); }
+            catch { bridge.Dispose(); throw; }
+            obs?.Dispose(); obs = bridge;
             // The password is cleared only after a successful connect, so it stays available for a
             // retry on failure.
             obsPassword.Clear();
@@ -158,14 +161,20 @@ public sealed class MainWindow : Window
         };
         timer.Tick += (_, _) => Refresh();
         timer.Start();
-        Closing += async (_, _) =>
+        Closing += async (_, closing) =>
         {
             // The timer is stopped first so Refresh does not read cameras that are about to be
             // disposed.
             timer.Stop();
-            // The virtual camera is stopped only if this window started it. Errors are swallowed
+            // The virtual camera is stopped only if this window started it. The close waits for
+            // that: it is cancelled and made again once the stop is done. Errors are swallowed
             // so the remaining cleanup still runs.
-            if (startedWebcam && obs is not null) try { await obs.Request("StopVirtualCam", null); } catch { }
+            if (startedWebcam && obs is not null)
+            {
+                closing.Cancel = true; startedWebcam = false;
+                try { await obs.Request("StopVirtualCam", null); } catch { }
+                Close(); return;
+            }
             obs?.Dispose(); server.Dispose();
             foreach (var camera in cameras) camera.Dispose();
             foreach (var local in usbPorts) UsbForward.Remove(local);
