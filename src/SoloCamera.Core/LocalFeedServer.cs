@@ -130,9 +130,14 @@ public sealed class LocalFeedServer : IDisposable
                     var after = -1L;
                     var query = first[1].Contains('?') ? first[1].Split('?', 2)[1] : "";
                     foreach (var item in query.Split('&')) if (item.StartsWith("after=")) long.TryParse(item[6..], out after);
-                    // With after, the request waits until the deadline for a frame newer than that
-                    // sequence. Without it, the latest frame is returned at once.
-                    var f = after >= 0 ? await cameras[slot].WaitForNewFrame(after, deadline.Token) : cameras[slot].Latest;
+                    // With after, the request waits up to 4 of its 5 seconds for a frame newer than
+                    // that sequence, which leaves time to answer 204 when none comes. Without it,
+                    // the latest frame is returned at once.
+                    using var wait = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token);
+                    wait.CancelAfter(4000);
+                    CameraFrame? f = null;
+                    try { f = after >= 0 ? await cameras[slot].WaitForNewFrame(after, wait.Token) : cameras[slot].Latest; }
+                    catch (OperationCanceledException) when (!deadline.IsCancellationRequested) { }
                     // Frames older than 2 seconds count as absent and get 204, the same window
                     // /status uses for live.
                     if (f == null || (DateTime.UtcNow - f.At).TotalSeconds > 2) code = 204;

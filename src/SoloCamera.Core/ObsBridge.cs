@@ -139,8 +139,9 @@ public sealed class ObsBridge : IDisposable
             ms.Write(buffer, 0, result.Count);
             if (ms.Length > 8_000_000) throw new IOException("OBS response too large");
         } while (!result.EndOfMessage);
-        // Clone lets the element outlive its JsonDocument.
-        return JsonDocument.Parse(ms.ToArray()).RootElement.Clone();
+        // Clone lets the element outlive its JsonDocument, which is disposed to return its buffers.
+        using var document = JsonDocument.Parse(ms.ToArray());
+        return document.RootElement.Clone();
     }
 
     private Task Send(object value)
