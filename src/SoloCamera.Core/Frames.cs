@@ -1,9 +1,3 @@
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Text.Json;
-
 namespace SoloCamera.Windows;
 #pragma warning disable IDE0130
 

@@ -1,18 +1,8 @@
-using Microsoft.Win32;
 using QRCoder;
-using System.IO;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Shell;
 using System.Windows.Threading;
 namespace SoloCamera.Windows;
 
