@@ -208,9 +208,8 @@ public sealed class MainWindow : Window
         content.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
 
         var monitor = new StackPanel { Margin = new Thickness(0, 0, 10, 0) };
-        var routingPanel = new StackPanel { Margin = new Thickness(12) };
-        routingPanel.Background = DashboardBrush(26, 28, 31);
-        var routing = routingPanel;
+        var routing = new StackPanel { Margin = new Thickness(12) };
+        routing.Background = DashboardBrush(26, 28, 31);
         routing.Children.Add(new TextBlock {
             Text = "Output & Connectors", FontSize = 19, FontWeight = FontWeights.Bold,
             Foreground = DashboardBrush(189, 244, 255), Margin = new Thickness(0, 8, 0, 6)
