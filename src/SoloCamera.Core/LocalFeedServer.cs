@@ -68,14 +68,14 @@ public sealed class LocalFeedServer : IDisposable
             deadline.CancelAfter(5000);
             var stream = client.GetStream();
             using var header = new MemoryStream();
-            var one = new byte[1024];
+            var buffer = new byte[1024];
             // Headers are read in 1 KiB pieces until the blank line or roughly 8 KiB. Any request
             // body is never read.
             while (header.Length < 8192)
             {
-                var count = await stream.ReadAsync(one, deadline.Token);
+                var count = await stream.ReadAsync(buffer, deadline.Token);
                 if (count == 0) return;
-                header.Write(one, 0, count);
+                header.Write(buffer, 0, count);
                 if (Encoding.ASCII.GetString(header.GetBuffer(), 0, (int)header.Length).Contains("\r\n\r\n")) break;
             }
             var lines = Encoding.ASCII.GetString(header.ToArray()).Split("\r\n");

@@ -33,16 +33,16 @@ public sealed class QrPairing : IDisposable {
                     CryptographicOperations.ZeroMemory(key);
                     long received = 0, sent = 0;
                     async Task<byte[]> Read() {
-                        var h = new byte[4]; await stream.ReadExactlyAsync(h, token);
-                        int n = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(h);
+                        var header = new byte[4]; await stream.ReadExactlyAsync(header, token);
+                        int n = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(header);
                         if (n < 16 || n > 1024) throw new IOException("Invalid pairing packet");
                         var data = new byte[n]; await stream.ReadExactlyAsync(data, token);
                         return PhoneConnection.Decrypt(aes, data, 2, received++);
                     }
                     async Task Send(string text) {
                         var data = PhoneConnection.Encrypt(aes, System.Text.Encoding.UTF8.GetBytes(text), 1, sent++);
-                        var h = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(h, data.Length);
-                        await stream.WriteAsync(h, token); await stream.WriteAsync(data, token);
+                        var header = new byte[4]; System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, data.Length);
+                        await stream.WriteAsync(header, token); await stream.WriteAsync(data, token);
                     }
                     if (System.Text.Encoding.UTF8.GetString(await Read()) != "HELLO-v1") throw new IOException("Invalid handshake");
                     await Send("APPROVED");

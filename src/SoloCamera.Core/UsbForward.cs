@@ -5,7 +5,7 @@ public static class UsbForward
  /// <summary>
  /// Best-effort: any error is swallowed.
  /// </summary>
- public static void Remove(int port){try{string adb=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Android","Sdk","platform-tools","adb.exe");var p=new ProcessStartInfo(adb){UseShellExecute=false,CreateNoWindow=true};p.ArgumentList.Add("forward");p.ArgumentList.Add("--remove");p.ArgumentList.Add("tcp:"+port);using var x=Process.Start(p);if(x is not null&&!x.WaitForExit(2000))x.Kill();}catch{}}
+ public static void Remove(int port){try{string adb=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Android","Sdk","platform-tools","adb.exe");var start=new ProcessStartInfo(adb){UseShellExecute=false,CreateNoWindow=true};start.ArgumentList.Add("forward");start.ArgumentList.Add("--remove");start.ArgumentList.Add("tcp:"+port);using var process=Process.Start(start);if(process is not null&&!process.WaitForExit(2000))process.Kill();}catch{}}
  public static(string Host,int Port)Open(int phonePort){string adb=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"Android","Sdk","platform-tools","adb.exe");
   if(!File.Exists(adb))throw new IOException("USB needs Android platform-tools (adb). Install platform-tools or use Wi-Fi/hotspot pairing.");
   // Only "device" state counts; unauthorized or offline phones are excluded.
@@ -18,5 +18,5 @@ public static class UsbForward
  /// Both streams are read before waiting, so a full output pipe cannot stall adb until the 7-second
  /// timeout.
  /// </summary>
- static string Run(string adb,string[] args){var p=new ProcessStartInfo(adb){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};foreach(string x in args)p.ArgumentList.Add(x);using var h=Process.Start(p)??throw new IOException("Cannot start USB bridge");var o=h.StandardOutput.ReadToEndAsync();var e=h.StandardError.ReadToEndAsync();if(!h.WaitForExit(7000)){h.Kill();throw new IOException("USB bridge timed out");}if(h.ExitCode!=0)throw new IOException(e.GetAwaiter().GetResult());return o.GetAwaiter().GetResult().Trim();}
+ static string Run(string adb,string[] args){var start=new ProcessStartInfo(adb){UseShellExecute=false,CreateNoWindow=true,RedirectStandardOutput=true,RedirectStandardError=true};foreach(string argument in args)start.ArgumentList.Add(argument);using var process=Process.Start(start)??throw new IOException("Cannot start USB bridge");var output=process.StandardOutput.ReadToEndAsync();var error=process.StandardError.ReadToEndAsync();if(!process.WaitForExit(7000)){process.Kill();throw new IOException("USB bridge timed out");}if(process.ExitCode!=0)throw new IOException(error.GetAwaiter().GetResult());return output.GetAwaiter().GetResult().Trim();}
 }

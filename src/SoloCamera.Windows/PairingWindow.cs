@@ -17,21 +17,21 @@ public sealed class PairingWindow : Window
         Background=new SolidColorBrush(Color.FromRgb(17,19,22)); Foreground=Brushes.White;
         var root = new Grid(); root.ColumnDefinitions.Add(new ColumnDefinition()); root.ColumnDefinitions.Add(new ColumnDefinition());
         var left = new StackPanel{ Margin = new Thickness(22) }; root.Children.Add(left);
-        var lw = new StackPanel{ Margin = new Thickness(18,28,20,18) }; Grid.SetColumn(lw,1); root.Children.Add(lw);
+        var right = new StackPanel{ Margin = new Thickness(18,28,20,18) }; Grid.SetColumn(right,1); root.Children.Add(right);
         Content = root;
         left.Children.Add(new TextBlock{ Text = $"Pair by QR · Slot {slot:00}", FontSize = 24, FontWeight = FontWeights.Bold});
-        lw.Children.Add(new TextBlock{ Text="Guided pairing", FontSize=22, FontWeight=FontWeights.Bold });
-        lw.Children.Add(new TextBlock{ Text="1. Join the same Wi-Fi or hotspot.\n\n2. Open Webcam on the phone, or start Screen Rec with Live to OBS.\n\n3. Scan this code and approve the connection on your phone.", TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,12,0,12) });
+        right.Children.Add(new TextBlock{ Text="Guided pairing", FontSize=22, FontWeight=FontWeights.Bold });
+        right.Children.Add(new TextBlock{ Text="1. Join the same Wi-Fi or hotspot.\n\n2. Open Webcam on the phone, or start Screen Rec with Live to OBS.\n\n3. Scan this code and approve the connection on your phone.", TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,12,0,12) });
         var img = new Image{ Height = 290, Width = 290 }; left.Children.Add(img);
         var hint = new TextBlock{ TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,10,0,8) };
-        lw.Children.Add(hint);
+        right.Children.Add(hint);
         // The pairing callback may run off the UI thread, so it is marshalled to the dispatcher
         // before calling back and closing; closing then disposes the pairing.
         pairing=new QrPairing((host,key)=>Dispatcher.InvokeAsync(()=>{paired(host,key);Close(); }));
         var addresses=QrPairing.Addresses();
         var choice=new ComboBox{ ItemsSource=addresses, Margin=new Thickness(0,3,0,3) };
         left.Children.Add(choice);
-        var cancel=new Button{ Content="Cancel", Margin=new Thickness(0,8,0,0), Padding=new Thickness(10) }; cancel.Click += (_,__)=>Close(); lw.Children.Add(cancel);
+        var cancel=new Button{ Content="Cancel", Margin=new Thickness(0,8,0,0), Padding=new Thickness(10) }; cancel.Click += (_,__)=>Close(); right.Children.Add(cancel);
         // A fresh code is rendered each time the chosen address changes.
         choice.SelectionChanged+=(_,__)=>{if(choice.SelectedItem is string host)img.Source = CreateQrBitmap(pairing.Code(host));};
         // This must follow the handler above so that selecting the first address draws the initial
